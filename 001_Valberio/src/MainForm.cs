@@ -100,6 +100,7 @@ namespace Valberio
             this.ucSearchBox.Size = new System.Drawing.Size(480, 70);
             this.ucSearchBox.TabIndex = 0;
             this.ucSearchBox.Search += new System.EventHandler<Valberio.UI.Controls.SearchEventArgs>(this.ucSearchBox_Search);
+            this.ucSearchBox.PopularSearch += new System.EventHandler<System.EventArgs>(this.ucSearchBox_PopularSearch);
             // 
             // MainForm
             // 
@@ -173,7 +174,8 @@ namespace Valberio
 
                     foreach (var res in searchResp.Content.result.resultSet)
                     {
-                        SongInfo info = new SongInfo(res.ID, res.name, res.artistName);
+                        // The result's place in the list numbers it.
+                        SongInfo info = new SongInfo(res.ID, res.name, res.artistName, 0, null, 0, null, null, ucSearchResults.Items.Count);
                         ucSearchResults.Items.Add(info);
                     }
 
@@ -181,6 +183,7 @@ namespace Valberio
                     ucSearchResults.ResumeLayout();
 
                     this.ucSearchBox.Enabled = true;
+                    this.ucSearchBox.SearchComplete();
                 }));
         }
 
@@ -243,10 +246,12 @@ namespace Valberio
         #region Disposal Actions
 
         /// <summary>
-        /// Idle prevention stops and the player is disposed before the worker threads are aborted.
+        /// Idle prevention stops and the player is disposed before the worker threads are aborted;
+        /// the log, which outlives the window, stops writing to it first.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
+            Log.Default.Added -= Log_Added;
             SystemIdlePrevention.Stop();
 
             player.Dispose();
@@ -288,6 +293,14 @@ namespace Valberio
         }
 
         /// <summary>
+        /// The popular search is the same search with no query and the type "Popular".
+        /// </summary>
+        private void ucSearchBox_PopularSearch(object sender, EventArgs e)
+        {
+            ucSearchBox_Search(sender, new SearchEventArgs("", "Popular"));
+        }
+
+        /// <summary>
         /// Only SongInfo items start playback; the current request is aborted and the player
         /// stopped before a new request thread starts.
         /// </summary>
@@ -317,14 +330,34 @@ namespace Valberio
                 }));
         }
 
+        /// <summary>
+        /// Player events come from its timer and reader threads, from before the window has a
+        /// handle until after it is gone: they are marshalled like the log, and dropped while there
+        /// is no handle to marshal to.
+        /// </summary>
+        private void InvokePlayer(Action action)
+        {
+            try
+            {
+                if (ucPlayer.IsHandleCreated)
+                {
+                    ucPlayer.Invoke(action);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
         private void Player_PlayerStateChanged(object sender, PlayerStateEventArgs e)
         {
-            ucPlayer.SetPlayStatus(e.IsPlaying);
+            InvokePlayer(() => ucPlayer.SetPlayStatus(e.IsPlaying));
         }
 
         private void Player_PlayerPollStateChanged(object sender, PlayerPollStateEventArgs e)
         {
-            ucPlayer.SetPlaybackStatus(e.BufferProgress, e.PlayProgress, e.EstimatedPosition, e.EstimatedDuration);
+            UI.Player.PlayState playState = player.IsPlaying ? UI.Player.PlayState.Playing : UI.Player.PlayState.Paused;
+            InvokePlayer(() => ucPlayer.SetPlaybackStatus(e.BufferProgress, e.PlayProgress, TimeSpan.FromSeconds(e.EstimatedPosition), TimeSpan.FromSeconds(e.EstimatedDuration), playState));
         }
 
         private void PlayerControl_SeekChanged(object sender, SeekEventArgs e)

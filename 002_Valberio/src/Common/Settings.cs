@@ -121,6 +121,7 @@ namespace Valberio.Common
         private string grooveClient;
         private string grooveClientRevision;
         private string grooveStaticRandomizer;
+        private string grooveServiceUrl;
         public GrooveSettings()
         {
             string fileName = Path.Combine(Utilities.GetAppPath(), "GrooveFix.xml");
@@ -137,6 +138,7 @@ namespace Valberio.Common
                 grooveClient = document.Root.Element("GrooveClient").Value;
                 grooveClientRevision = document.Root.Element("GrooveClientRevision").Value;
                 grooveStaticRandomizer = document.Root.Element("GrooveStaticRandomizer").Value;
+                grooveServiceUrl = document.Root.Element("GrooveServiceUrl").Value;
             }
             catch
             {
@@ -146,5 +148,6 @@ namespace Valberio.Common
         public string GrooveClient { get { return grooveClient; } }
         public string GrooveClientRevision { get { return grooveClientRevision; } }
         public string GrooveStaticRandomizer { get { return grooveStaticRandomizer; } }
+        public string GrooveServiceUrl { get { return grooveServiceUrl; } }
     }
 }

@@ -21,10 +21,15 @@ namespace Valberio.Common
         public static string GetAppPath()
         {
             string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            // Removes a six-character "file:\" prefix, e.g. "file:\C:\App" becomes "C:\App".
+            // Removes a six-character "file:\" prefix, e.g. "file:\C:\App" becomes "C:\App"; on
+            // Unix only "file:" goes, e.g. "file:/opt/App" becomes "/opt/App".
             if (dir.StartsWith("file:\\"))
             {
                 dir = dir.Substring(6);
+            }
+            else if (dir.StartsWith("file:"))
+            {
+                dir = dir.Substring(5);
             }
             return dir;
         }

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.WindowsCE.Forms;
 using Valberio.Common;
 using Valberio.Common.Collections;
-using Valberio.Common.Drawing;
 using Valberio.Common.Entities;
 
 namespace Valberio.UI.Controls

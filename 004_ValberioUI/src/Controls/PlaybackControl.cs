@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using Valberio.Common;
 using System.IO;
 using System.Windows.Forms;
@@ -122,9 +123,13 @@ namespace Valberio.UI.Controls
             base.OnMouseDown(e);
         }
 
+        /// <summary>
+        /// Only a drag moves the seek position: a pointer that merely passes over the bar does not.
+        /// </summary>
         protected override void OnMouseMove(MouseEventArgs e)
         {
-            this.UpdateSeekPosition(e.X);
+            if (e.Button != MouseButtons.None)
+                this.UpdateSeekPosition(e.X);
             base.OnMouseMove(e);
         }
 
@@ -179,12 +184,11 @@ namespace Valberio.UI.Controls
             // The right cap sits at Width - 11, where the track ends.
             g.DrawImage(this.bmpPlaybackR, this.Width - 11, playbackY);
 
-            // Brush origins are set on the native device context so each texture lines up with its
-            // bar instead of the control origin.
-            IntPtr hdc = g.GetHdc();
+            // Each brush's origin is set through its transform so its texture lines up with its bar
+            // instead of the control origin.
 
             // empty progress bar
-            GraphicsEx.SetBrushOrgEx(hdc, 0, playbackY, null);
+            this.playbackBrush.Transform = new Matrix(1, 0, 0, 1, 0, playbackY);
             Rectangle emptyRect = new Rectangle(11, playbackY, this.Width - 22, 24);
             g.FillRectangle(this.playbackBrush, emptyRect);
             
@@ -193,25 +197,23 @@ namespace Valberio.UI.Controls
             {
                 // Shifting the origin by the frame number scrolls the buffering texture to animate
                 // it.
-                GraphicsEx.SetBrushOrgEx(hdc, this.bufferingAnimationFrame, drawTop, null);
+                this.bufferingBrush.Transform = new Matrix(1, 0, 0, 1, this.bufferingAnimationFrame, drawTop);
                 Rectangle bufferingRect = new Rectangle(drawLeft, drawTop, this.Width - 22, drawHeight);
                 g.FillRectangle(this.bufferingBrush, bufferingRect);
             }
 
             // buffer progress bar
             int bufferRectWidth = this.Width - 22;
-            GraphicsEx.SetBrushOrgEx(hdc, 0, drawTop, null);
+            this.bufferBrush.Transform = new Matrix(1, 0, 0, 1, 0, drawTop);
             Rectangle bufferRect = new Rectangle(drawLeft, drawTop, (int)(this.bufferProgress * bufferRectWidth), drawHeight);
             g.FillRectangle(this.bufferBrush, bufferRect);
 
             // play progress bar
             float progress = this.seekPosition.HasValue ? this.seekPosition.Value : this.playbackProgress;
 
-            GraphicsEx.SetBrushOrgEx(hdc, 0, drawTop, null);
+            this.playPosBrush.Transform = new Matrix(1, 0, 0, 1, 0, drawTop);
             Rectangle progressRect = new Rectangle(11, drawTop, (int)(progress * bufferRectWidth), drawHeight);
             g.FillRectangle(this.playPosBrush, progressRect);
-
-            g.ReleaseHdc(hdc);
         }
 
         /// <summary>

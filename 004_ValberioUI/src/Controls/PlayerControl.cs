@@ -328,6 +328,15 @@ namespace Valberio.UI.Controls
             this.Invalidate();
         }
 
+        /// <summary>
+        /// Sets the button image by the rule that SetPlaybackStatus follows: playing shows the play
+        /// image, anything else the pause image.
+        /// </summary>
+        public void SetPlayStatus(bool isPlaying)
+        {
+            this.pbPlayPause.Image = isPlaying ? bmpPlayButton : bmpPauseButton;
+        }
+
         public void SetArt(string filename)
         {
             this.pbSongArt.Image = bmpSongArt;
