@@ -30,6 +30,8 @@ namespace Valberio.Tests
         {
             service = StartService(AppSettings.GrooveFix.GrooveStaticRandomizer);
             Log.Default.Added += Log_Added;
+            // As Program sets it before it creates the window.
+            ServicePointManager.Expect100Continue = false;
             form = new MainForm();
             form.Show();
             list = Ui.Find<ItemList>(form, "ucSearchResults");
@@ -72,12 +74,18 @@ namespace Valberio.Tests
                 return log.Any(line => line.Contains(text));
         }
 
+        /// <summary>
+        /// Searches by Enter and waits until the box and its buttons are idle again.
+        /// </summary>
         private void Search(string text)
         {
+            PictureBox button = Ui.Find<PictureBox>(form, "pbSearchCancel");
+            Image idle = button.Image;
             query.Text = text;
             Ui.Raise(query, "OnKeyPress", new KeyPressEventArgs('\r'));
-            Assert.False(query.Enabled);
+            Assert.NotSame(idle, button.Image);
             Assert.True(Ui.WaitFor(() => query.Enabled));
+            Assert.Same(idle, button.Image);
         }
 
         private void Swipe()

@@ -32,17 +32,18 @@ namespace Valberio.Tests
             Directory.Delete(directory, true);
         }
 
+        private static bool[] Values(AppSettings settings)
+        {
+            return new[] { settings.PauseOnIncomingCall, settings.PauseOnHeadsetDisconnect, settings.PlayNextSong,
+                settings.UseGzip, settings.RepeatPlaylist, settings.RandomPlay };
+        }
+
         [Fact]
         public void AppSettings_DefaultsWithoutAFile_SaveThenLoadGivesTheValuesBack()
         {
             string file = Path.Combine(directory, "Settings.xml");
             AppSettings settings = new AppSettings(file, File.Exists(file));
-            Assert.True(settings.PauseOnIncomingCall);
-            Assert.False(settings.PauseOnHeadsetDisconnect);
-            Assert.True(settings.PlayNextSong);
-            Assert.False(settings.UseGzip);
-            Assert.True(settings.RepeatPlaylist);
-            Assert.False(settings.RandomPlay);
+            Assert.Equal(new[] { true, false, true, false, true, false }, Values(settings));
 
             settings.PauseOnIncomingCall = false;
             settings.PauseOnHeadsetDisconnect = true;
@@ -50,13 +51,7 @@ namespace Valberio.Tests
             settings.RandomPlay = true;
             settings.Save();
 
-            AppSettings loaded = new AppSettings(file, true);
-            Assert.False(loaded.PauseOnIncomingCall);
-            Assert.True(loaded.PauseOnHeadsetDisconnect);
-            Assert.True(loaded.PlayNextSong);
-            Assert.True(loaded.UseGzip);
-            Assert.True(loaded.RepeatPlaylist);
-            Assert.True(loaded.RandomPlay);
+            Assert.Equal(new[] { false, true, true, true, true, true }, Values(new AppSettings(file, true)));
         }
 
         [Fact]
@@ -118,7 +113,7 @@ namespace Valberio.Tests
                 Assert.Equal(12.0, last.EstimatedDuration, 2);
                 Assert.Equal(1, last.BufferProgress);
                 Assert.True(last.PlayProgress > 0 && last.EstimatedPosition > 0);
-                Assert.True(polls.Any(p => p.PlayProgress < last.PlayProgress));
+                Assert.Contains(polls, p => p.PlayProgress < last.PlayProgress);
 
                 player.Pause();
                 Assert.False(player.IsPlaying);
