@@ -196,7 +196,9 @@ namespace Valberio.Tests
             Swipe();
             Assert.Equal(new[] { 1, 0 }, views);
 
-            // Dragged up past its end, the list scrolls to its last row.
+            // In a window made lower than its six rows, a drag up past the list's end scrolls to its
+            // last row.
+            form.Height /= 2;
             Search("");
             Ui.Drag(list, 5, list.Height - 2, 5, -300);
             Ui.Pump(300);

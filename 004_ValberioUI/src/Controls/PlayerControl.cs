@@ -140,9 +140,6 @@ namespace Valberio.UI.Controls
             songInfo = null;
             position = TimeSpan.Zero;
             duration = TimeSpan.Zero;
-            // Clearing the back buffer here drops the bitmap created during layout; the next
-            // OnResize must create a new one before OnPaint can draw.
-            bmpBackBuffer = null;
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "artwork_default.png")))
             {
