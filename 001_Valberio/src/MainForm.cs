@@ -159,14 +159,19 @@ namespace Valberio
 
             var searchResp = req.GetJsonResponse<GetNameIDRatingsArtistNameFromSearchResponse>();
 
-            // A null response leaves the search box disabled until another search is started.
+            // Runs on a worker thread, so the search box is given back on the UI thread; a null
+            // response leaves the list as it was.
             if (searchResp == null)
             {
+                ucSearchBox.Invoke(new Action(() =>
+                    {
+                        this.ucSearchBox.Enabled = true;
+                        this.ucSearchBox.SearchComplete();
+                    }));
                 return;
             }
 
-            // Runs on a worker thread, so list updates are marshalled to the UI thread; the search
-            // box is re-enabled only when results arrive.
+            // List updates are marshalled to the UI thread too, and the box is given back after.
             ucSearchResults.Invoke(new Action(() =>
                 {
                     ucSearchResults.SuspendLayout();

@@ -259,6 +259,17 @@ namespace Valberio.Tests
         }
 
         [Fact]
+        public void TapSquareAtASearchResultsRowEnd_LeavesThePlaylistAsItWas()
+        {
+            AddFirstResult("lanterns");
+            Search("o");
+
+            Ui.Tap(list, list.Width - 2, 2);
+
+            Assert.Equal(new[] { "Paper Lanterns" }, Names(list.PlaylistItems));
+        }
+
+        [Fact]
         public void ViewLog_ShowsTheLogInPlaceOfTheSearchBox_AndExitCloses()
         {
             Search("tides");
@@ -290,16 +301,19 @@ namespace Valberio.Tests
         }
 
         [Fact]
-        public void RefusedToken_LeavesTheListEmpty_AndTheLogSaysWhy()
+        public void RefusedToken_LeavesTheListEmpty_TheLogSaysWhy_AndTheBoxSearchesAgain()
         {
             service.Stop();
             service = StartService("another randomizer");
 
-            query.Text = "tides";
-            Ui.Raise(query, "OnKeyPress", new KeyPressEventArgs('\r'));
-
-            Assert.True(Ui.WaitFor(() => HasLogged("Invalid token")));
+            Search("tides");
+            Assert.True(HasLogged("Invalid token"));
             Assert.Empty(list.Items);
+
+            service.Stop();
+            service = StartService(AppSettings.GrooveFix.GrooveStaticRandomizer);
+            Search("o");
+            Assert.Equal(5, list.Items.Count);
         }
 
         [Fact]

@@ -183,5 +183,23 @@ namespace Valberio.Tests
             animator.Animate -= secondHandler;
             Assert.False(timer.Enabled);
         }
+
+        [Fact]
+        public void Skin_APngOfAKnownNameInImgReplacesTheBuiltInBitmap()
+        {
+            string file = Path.Combine(Utilities.GetImagePath(), "searchbutton.png");
+            Directory.CreateDirectory(Utilities.GetImagePath());
+            using (Bitmap skin = new Bitmap(12, 10))
+                skin.Save(file);
+            try
+            {
+                using (SearchBox searchBox = new SearchBox())
+                    Assert.Equal(new Size(12, 10), Ui.Find<PictureBox>(searchBox, "pbSearchCancel").Image.Size);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

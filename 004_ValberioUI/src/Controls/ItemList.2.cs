@@ -447,11 +447,11 @@ namespace Valberio.UI.Controls
 				if (y >= itemY && y < itemY2)
 				{
 					// A square at the row's right end, as wide as the row is tall, removes the
-					// entry. The loop then carries on and returns null, so that tap neither adds
-					// nor plays.
+					// entry where the playlist is shown. The loop then carries on and returns null,
+					// so that tap neither adds nor plays.
 					if (x < Width - itemTemplate.Height)
 						return o;
-					else
+					else if (showPlaylist)
 					{
 						SongInfo sInfo = o as SongInfo;
 						RemoveFromPlaylist(sInfo.itemID);
