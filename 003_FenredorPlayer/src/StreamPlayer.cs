@@ -146,12 +146,13 @@ namespace Fenredor.Player
         {
             if (bassStream != -1)
             {
-                // The input source is closed before the channel is stopped.
+                // Stop and free the channel first, so BASS no longer reads from the input source
+                // when it is closed.
+                bool ret = Bass.BASS_ChannelStop(bassStream);
+                Bass.BASS_StreamFree(bassStream);
+
                 if (inStream != null)
                     inStream.Close();
-
-                // Stop.
-                bool ret = Bass.BASS_ChannelStop(bassStream);
 
                 bassStream = -1;
                 isPlaying = !ret;

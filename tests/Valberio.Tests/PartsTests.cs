@@ -102,7 +102,9 @@ namespace Valberio.Tests
                 Assert.False(player.Play());
 
                 player.PlayerPollStateUpdate += (sender, e) => { lock (polls) polls.Add(e); };
-                player.SetFile(Path.Combine(Utilities.GetAppPath(), "songs", "northbound_night_train.wav"));
+                string file = Path.Combine(directory, "song.wav");
+                File.Copy(Path.Combine(Utilities.GetAppPath(), "songs", "northbound_night_train.wav"), file);
+                player.SetFile(file);
                 Assert.True(player.Play());
                 Assert.True(player.IsPlaying);
 
@@ -123,6 +125,10 @@ namespace Valberio.Tests
 
                 player.SetSeekPosition(0.5f);
                 Assert.Equal(6.0, player.GetEstimatedPositionSeconds(), 2);
+
+                // Stop frees the channel, which lets the file go.
+                player.Stop();
+                File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             }
         }
 
