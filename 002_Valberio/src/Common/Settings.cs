@@ -56,11 +56,11 @@ namespace Valberio.Common
         {
             try
             {
+                // Runs before the XML is parsed, so a file that does not parse, or a missing or
+                // non-boolean element, leaves the values not yet loaded at their defaults.
+                SetDefaults();          // Reset to Defaults
                 XDocument document = XDocument.Load(fileName);
 
-                // Runs only after the XML has parsed, so a missing or non-boolean element stops
-                // parsing with the earlier values loaded and the rest at defaults.
-                SetDefaults();          // Reset to Defaults
                 pauseOnIncomingCall = bool.Parse(document.Root.Element("PauseOnIncomingCall").Value);
                 pauseOnHeadsetDisconnect = bool.Parse(document.Root.Element("PauseOnHeadsetDisconnect").Value);
                 playNextSong = bool.Parse(document.Root.Element("PlayNextSong").Value);

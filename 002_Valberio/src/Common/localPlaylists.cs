@@ -21,9 +21,10 @@ namespace Valberio.Common
             {
                 serializer.Serialize(sw, playlist);
             }
-            StreamWriter sr1 = new StreamWriter(Path.Combine(Utilities.GetAppPath(), filename));
-            sr1.Write(sb.ToString());
-            sr1.Close();
+            using (StreamWriter sr1 = new StreamWriter(Path.Combine(Utilities.GetAppPath(), filename)))
+            {
+                sr1.Write(sb.ToString());
+            }
         }
 
         /// <summary>
@@ -42,9 +43,9 @@ namespace Valberio.Common
                     StringBuilder sb = new StringBuilder();
                     using (StringReader sr = new StringReader(reader.ReadToEnd()))
                     {
+                        reader.Close();
                         playlists = (ObservableCollection<SongInfo>)serializer.Deserialize(sr, typeof(ObservableCollection<SongInfo>));
                     }
-                    reader.Close();
                     return playlists;
                 }
                 catch
