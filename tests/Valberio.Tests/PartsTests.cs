@@ -163,6 +163,14 @@ namespace Valberio.Tests
                 Assert.True(shown.Count >= 5);
                 for (int i = 1; i < shown.Count; i++)
                     Assert.Equal((shown[i - 1] + 1) % 3, shown[i]);
+
+                // A strip set again replaces the running timer: at most the first tick of each
+                // timer comes within a second when the new one waits a minute.
+                int ticks = 0;
+                box.Invalidated += (sender, e) => ticks++;
+                box.SetFrames(strip, 3, 4, 60000);
+                Ui.Pump(1000);
+                Assert.InRange(ticks, 1, 2);
             }
         }
 

@@ -108,6 +108,7 @@ namespace Valberio.UI.Controls
 					bmpOriginalRect.Height,
 					GraphicsUnit.Pixel,
 					imageAttributes);
+				imageAttributes.Dispose();
 			}
 		}
 
@@ -124,13 +125,17 @@ namespace Valberio.UI.Controls
 			bmpFrames = frames;
 			this.numFrames = numFrames;
 			this.frameHeight = frameHeight;
+			// A strip set again replaces the running timer.
+			if (animationTimer != null)
+				animationTimer.Dispose();
 			// Starts immediately and repeats every frameDuration milliseconds on a thread-pool
 			// thread.
 			animationTimer = new System.Threading.Timer(AsyncAnimate, null, 0, frameDuration);
 		}
 
 		/// <summary>
-		/// Runs off the UI thread, so repainting is marshalled back through Invoke.
+		/// Runs off the UI thread, so repainting is marshalled back through Invoke; a tick before the
+		/// handle exists or after it is gone only moves the frame on.
 		/// </summary>
 		private void AsyncAnimate(object state)
 		{
@@ -142,7 +147,14 @@ namespace Valberio.UI.Controls
 			
 			frameNumber = newNum;
 
-			base.Invoke(new Action(() => { base.Invalidate(); return; }));	
+			try
+			{
+				if (base.IsHandleCreated)
+					base.Invoke(new Action(() => { base.Invalidate(); return; }));
+			}
+			catch (InvalidOperationException)
+			{
+			}
 		}
 
 		public Color TransparentColour
