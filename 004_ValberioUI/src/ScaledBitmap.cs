@@ -18,9 +18,9 @@ namespace Valberio.UI
 				{
 					// Float division keeps the ratio fractional; for example, 96 dpi halves a
 					// 64-pixel width to 32.
-					int newWidth = (int)(original.Width * (gBitmap.DpiX / 192));
+					int newWidth = (int)(original.Width * (g.DpiX / 192));
 
-					int newHeight = (int)(original.Height * (gBitmap.DpiY / 192));
+					int newHeight = (int)(original.Height * (g.DpiY / 192));
 
 					bmpScaled = ScaleForSize(original, newWidth, newHeight);
 				}

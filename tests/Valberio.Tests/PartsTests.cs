@@ -199,6 +199,19 @@ namespace Valberio.Tests
         }
 
         [Fact]
+        public void ScaledBitmap_ScaleForCtrl_ScalesByTheControlsDpi()
+        {
+            using (Form form = new Form())
+            using (Graphics g = form.CreateGraphics())
+            using (Bitmap original = new Bitmap(64, 32))
+            {
+                original.SetResolution(g.DpiX / 2, g.DpiY / 2);
+                using (Bitmap scaled = ScaledBitmap.ScaleForCtrl(original, form))
+                    Assert.Equal(new Size((int)(64 * g.DpiX / 192), (int)(32 * g.DpiY / 192)), scaled.Size);
+            }
+        }
+
+        [Fact]
         public void Skin_APngOfAKnownNameInImgReplacesTheBuiltInBitmap()
         {
             string file = Path.Combine(Utilities.GetImagePath(), "searchbutton.png");
