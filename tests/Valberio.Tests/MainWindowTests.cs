@@ -173,6 +173,15 @@ namespace Valberio.Tests
             streamRequest.streamServer = key.Content.result.streamServer;
             streamRequest.GetWebResponse().Close();
 
+            // The right button cancels a running popular search as a popular search.
+            SearchBox searchBox = Ui.Find<SearchBox>(form, "ucSearchBox");
+            int cancelled = 0;
+            searchBox.PopularSearchCancelled += (sender, e) => cancelled++;
+            Ui.Raise(Ui.Find<PictureBox>(form, "pbPopularSearch"), "OnClick", EventArgs.Empty);
+            Ui.Raise(Ui.Find<PictureBox>(form, "pbSearchCancel"), "OnClick", EventArgs.Empty);
+            Assert.Equal(1, cancelled);
+            Ui.Pump(1000);
+
             Ui.Raise(Ui.Find<PictureBox>(form, "pbPopularSearch"), "OnClick", EventArgs.Empty);
             Assert.True(Ui.WaitFor(() => query.Enabled && list.Items.Count == 6));
             Assert.Equal("Copper Sky", Names(list.Items)[0]);

@@ -83,6 +83,7 @@ namespace Valberio.UI.Controls
         private Bitmap bmpSearchButton;
         private Bitmap bmpPopularSearchButton;
         private Bitmap bmpCancelButton;
+        private bool popularSearchRunning;
 
         public SearchBox()
         {
@@ -90,7 +91,8 @@ namespace Valberio.UI.Controls
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "searchbg.png")))
             {
-                bgBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "searchbg.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "searchbg.png")))
+                    bgBrush = new TextureBrush(bmp);
             }
             else
             {
@@ -135,6 +137,7 @@ namespace Valberio.UI.Controls
         protected override void Dispose(bool disposing)
         {
             Utilities.SafeDispose(ref bmpSearchButton);
+            Utilities.SafeDispose(ref bmpPopularSearchButton);
             Utilities.SafeDispose(ref bmpCancelButton);
 
             Utilities.SafeDispose(ref bgBrush);
@@ -194,6 +197,7 @@ namespace Valberio.UI.Controls
             this.pbSearchCancel.Image = this.bmpCancelButton;
             this.pbPopularSearch.Image = this.bmpCancelButton;
             this.inputPanel.Enabled = false;
+            this.popularSearchRunning = false;
 
             // The search type is always "Songs" here.
             this.SearchEvent(this, new SearchEventArgs(this.cbSearchQuery.Text, "Songs"));
@@ -205,6 +209,7 @@ namespace Valberio.UI.Controls
             this.pbSearchCancel.Image = this.bmpCancelButton;
             this.pbPopularSearch.Image = this.bmpCancelButton;
             this.inputPanel.Enabled = false;
+            this.popularSearchRunning = true;
 
             this.PopularSearchEvent(this, new EventArgs());
         }
@@ -292,8 +297,8 @@ namespace Valberio.UI.Controls
         }
 
         /// <summary>
-        /// With the query box enabled this starts a search; otherwise it cancels the running one
-        /// and restores the idle state right away.
+        /// With the query box enabled this starts a search; otherwise it cancels the running one,
+        /// plain or popular, and restores the idle state right away.
         /// </summary>
         private void pbSearchCancel_Click(object sender, EventArgs e)
         {
@@ -306,13 +311,12 @@ namespace Valberio.UI.Controls
                 this.cbSearchQuery.Enabled = true;
                 this.pbSearchCancel.Image = this.bmpSearchButton;
                 this.pbPopularSearch.Image = this.bmpPopularSearchButton;
-                this.SearchCancelledEvent(this, EventArgs.Empty);
+                (this.popularSearchRunning ? this.PopularSearchCancelledEvent : this.SearchCancelledEvent)(this, EventArgs.Empty);
             }
         }
 
         /// <summary>
-        /// Same start/cancel toggle as the search button, but for the popular search and its own
-        /// cancel event.
+        /// Same start/cancel toggle as the search button, but it starts the popular search.
         /// </summary>
         private void pbPopularSearchCancel_Click(object sender, EventArgs e)
         {
@@ -325,7 +329,7 @@ namespace Valberio.UI.Controls
                 this.cbSearchQuery.Enabled = true;
                 this.pbSearchCancel.Image = this.bmpSearchButton;
                 this.pbPopularSearch.Image = this.bmpPopularSearchButton;
-                this.PopularSearchCancelledEvent(this, EventArgs.Empty);
+                (this.popularSearchRunning ? this.PopularSearchCancelledEvent : this.SearchCancelledEvent)(this, EventArgs.Empty);
             }
         }
     }
