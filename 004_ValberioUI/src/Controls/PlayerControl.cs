@@ -106,7 +106,8 @@ namespace Valberio.UI.Controls
             // resource, so images can be replaced without rebuilding.
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "playerbg.png")))
             {
-                bgBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "playerbg.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "playerbg.png")))
+                    bgBrush = new TextureBrush(bmp);
             }
             else
             {
@@ -145,7 +146,8 @@ namespace Valberio.UI.Controls
             {
                 // Images are scaled for 192 DPI to match the AutoScaleDimensions set in
                 // InitializeComponent.
-                bmpSongArt = ScaledBitmap.ScaleForDpi(new Bitmap(Path.Combine(Utilities.GetImagePath(), "artwork_default.png")), 192);
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "artwork_default.png")))
+                    bmpSongArt = ScaledBitmap.ScaleForDpi(bmp, 192);
             }
             else
             {
@@ -154,7 +156,8 @@ namespace Valberio.UI.Controls
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "playbutton.png")))
             {
-                bmpPlayButton = ScaledBitmap.ScaleForDpi(new Bitmap(Path.Combine(Utilities.GetImagePath(), "playbutton.png")), 192);
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "playbutton.png")))
+                    bmpPlayButton = ScaledBitmap.ScaleForDpi(bmp, 192);
             }
             else
             {
@@ -163,7 +166,8 @@ namespace Valberio.UI.Controls
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "pausebutton.png")))
             {
-                bmpPauseButton = ScaledBitmap.ScaleForDpi(new Bitmap(Path.Combine(Utilities.GetImagePath(), "pausebutton.png")), 192);
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "pausebutton.png")))
+                    bmpPauseButton = ScaledBitmap.ScaleForDpi(bmp, 192);
 
             }
             else
@@ -183,6 +187,7 @@ namespace Valberio.UI.Controls
             Utilities.SafeDispose(ref bmpSongArt);
             Utilities.SafeDispose(ref bmpPlayButton);
             Utilities.SafeDispose(ref bmpPauseButton);
+            Utilities.SafeDispose(ref bmpBackBuffer);
 
             Utilities.SafeDispose(ref bgBrush);
             Utilities.SafeDispose(ref songNameBrush);
@@ -210,7 +215,7 @@ namespace Valberio.UI.Controls
         {
             Utilities.SafeDispose(ref bmpBackBuffer);
 
-            bmpBackBuffer = new Bitmap(this.Width, this.Height);
+            bmpBackBuffer = new Bitmap(Math.Max(1, this.Width), Math.Max(1, this.Height));
 
             base.OnResize(e);
         }
@@ -256,14 +261,14 @@ namespace Valberio.UI.Controls
             {
                 // The text column sits between the art box and the play/pause button with a 4 px
                 // gap on each side, e.g. 104 + 4 = 108 to 376 - 4 gives a width of 264.
-                int textAreaLeft = pbSongArt.ClientRectangle.Right + 4;
+                int textAreaLeft = pbSongArt.Right + 4;
                 int textAreaWidth = pbPlayPause.Left - textAreaLeft - 4;
 
                 RectangleF songNameArea = new RectangleF(textAreaLeft, 4, textAreaWidth, this.songNameHeight);
                 RectangleF artistNameArea = new RectangleF(textAreaLeft, songNameArea.Bottom, textAreaWidth, this.artistNameHeight);
                 // The status row is bottom-aligned with the art box, not stacked under the artist
                 // row.
-                RectangleF statusArea = new RectangleF(textAreaLeft, pbSongArt.ClientRectangle.Bottom - this.statusHeight, textAreaWidth, this.statusHeight);
+                RectangleF statusArea = new RectangleF(textAreaLeft, pbSongArt.Bottom - this.statusHeight, textAreaWidth, this.statusHeight);
 
                 if (this.songInfo != null)
                 {
@@ -312,26 +317,27 @@ namespace Valberio.UI.Controls
             // Any playback update ends the pre-playback message, so the time display returns.
             this.prePlayStatus = null;
 
-            // Paused and Terminated show the pause image; every other state shows the play image.
+            // The button shows what a tap does: Paused and Terminated show the play image; every
+            // other state shows the pause image.
             if (playState == Player.PlayState.Paused || playState == Player.PlayState.Terminated)
             {
-                this.pbPlayPause.Image = bmpPauseButton;
+                this.pbPlayPause.Image = bmpPlayButton;
             }
             else
             {
-                this.pbPlayPause.Image = bmpPlayButton;
+                this.pbPlayPause.Image = bmpPauseButton;
             }
 
             this.Invalidate();
         }
 
         /// <summary>
-        /// Sets the button image by the rule that SetPlaybackStatus follows: playing shows the play
-        /// image, anything else the pause image.
+        /// Sets the button image by the rule that SetPlaybackStatus follows: playing shows the pause
+        /// image, anything else the play image.
         /// </summary>
         public void SetPlayStatus(bool isPlaying)
         {
-            this.pbPlayPause.Image = isPlaying ? bmpPlayButton : bmpPauseButton;
+            this.pbPlayPause.Image = isPlaying ? bmpPauseButton : bmpPlayButton;
         }
 
         public void SetArt(string filename)
