@@ -95,7 +95,12 @@ namespace Valberio.UI.Controls
 			Utilities.SafeDispose<Bitmap>(ref bmpBackground);
 			Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
 			Utilities.SafeDispose<ListItemTemplate>(ref itemTemplate);
+			Utilities.SafeDispose<InputPanel>(ref inputPanel);
 
+			if (disposing)
+			{
+				components.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -275,7 +280,7 @@ namespace Valberio.UI.Controls
 					if (items.Count == 0)
 					{
 						s = "Tip:\r\nSwipe your finger\r\nleft and right!\r\n\r\nwww.player.example";
-						b = new SolidBrush(Color.Black);
+						b.Color = Color.Black;
 						textSize = g.MeasureString(s, fnt);
 						textSize = g.MeasureString(s, fnt);
 					}
@@ -293,7 +298,7 @@ namespace Valberio.UI.Controls
 					if (playlistItems.Count == 0)
 					{
 						s = "This is the Playlist";
-						b = new SolidBrush(Color.Black);
+						b.Color = Color.Black;
 						textSize = g.MeasureString(s, fnt);
 					}
 					else
@@ -307,6 +312,9 @@ namespace Valberio.UI.Controls
 				}
 
 				g.DrawString(s, fnt, b, new RectangleF(Width / 2 - textSize.Width / 2, Height / 2 - textSize.Height / 2, textSize.Width, textSize.Height));
+				b.Dispose();
+				if (fnt != this.Font)
+					fnt.Dispose();
 			}
 		}
 		private void DrawScrollPosition(Graphics g)
@@ -344,7 +352,7 @@ namespace Valberio.UI.Controls
 					if (y + itemTemplate.Height > 0 && y < Height)
 					{
 						Rectangle rc = new Rectangle(itemHPadding, y, w, h);
-						g.Clip = new Region(rc);
+						g.SetClip(rc);
 						itemTemplate.DrawItem(g, o, rc);
 						g.ResetClip();
 					}
@@ -353,7 +361,8 @@ namespace Valberio.UI.Controls
 					// GetItemAt assume this same layout.
 					y += h;
 
-					g.DrawLine(new Pen(System.Drawing.Color.Gray), itemHPadding, y, w, y);
+					using (Pen p = new Pen(System.Drawing.Color.Gray))
+						g.DrawLine(p, itemHPadding, y, w, y);
 					y++;
 				}
 			}
@@ -365,18 +374,19 @@ namespace Valberio.UI.Controls
 			{
 				Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
 
-				int maxSize = Math.Min(this.Width, this.Height);
+				// A collapsed control still gets a one-pixel bitmap.
+				int maxSize = Math.Max(1, Math.Min(this.Width, this.Height));
 				this.bmpScaledBackground = ScaledBitmap.ScaleForSize(bmpBackground, maxSize, maxSize);
 			}
 			else
 			{
-				bmpScaledBackground = null;
+				Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
 			}
 		}
 		private void UpdateBackBuffer()
 		{
 			Utilities.SafeDispose<Bitmap>(ref bmpBackBuffer);
-			bmpBackBuffer = new Bitmap(this.Width, this.Height);
+			bmpBackBuffer = new Bitmap(Math.Max(1, this.Width), Math.Max(1, this.Height));
 		}
 		private void UpdateTotalListHeight()
 		{
@@ -422,7 +432,9 @@ namespace Valberio.UI.Controls
 		}
 		public void SetBackground(Bitmap bg)
 		{
-			// The control takes ownership of this bitmap.
+			// The control takes ownership of this bitmap, and disposes the one it replaces.
+			if (bg != bmpBackground)
+				Utilities.SafeDispose<Bitmap>(ref bmpBackground);
 			this.bmpBackground = bg;
 			UpdateScaledBackground();
 			this.Invalidate();
@@ -511,7 +523,7 @@ namespace Valberio.UI.Controls
 			playlistItems = temp;
 
 			RemovedPlaylistItem(this, new RemovedPlaylistItemEventArgs(id));
-			this.Invalidate();
+			this.ItemsCollectionChanged(null, new EventArgs());
 		}
 		private void ClearPlaylist()
 		{

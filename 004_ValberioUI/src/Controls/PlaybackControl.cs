@@ -42,22 +42,26 @@ namespace Valberio.UI.Controls
                 this.bmpPlaybackR = Valberio.UI.Properties.Resources.playback_r_bg01;
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "buffer.png")))
-                this.bufferBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "buffer.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "buffer.png")))
+                    this.bufferBrush = new TextureBrush(bmp);
             else
                 this.bufferBrush = new TextureBrush(Valberio.UI.Properties.Resources.buffer_bg01);
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "playpos.png")))
-                this.playPosBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "playpos.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "playpos.png")))
+                    this.playPosBrush = new TextureBrush(bmp);
             else
                 this.playPosBrush = new TextureBrush(Valberio.UI.Properties.Resources.playpos_bg01);
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "playbackmiddle.png")))
-                this.playbackBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "playbackmiddle.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "playbackmiddle.png")))
+                    this.playbackBrush = new TextureBrush(bmp);
             else
                 this.playbackBrush = new TextureBrush(Valberio.UI.Properties.Resources.playback_bg01);
 
             if (File.Exists(Path.Combine(Utilities.GetImagePath(), "buffering.png")))
-                this.bufferingBrush = new TextureBrush(new Bitmap(Path.Combine(Utilities.GetImagePath(), "buffering.png")));
+                using (Bitmap bmp = new Bitmap(Path.Combine(Utilities.GetImagePath(), "buffering.png")))
+                    this.bufferingBrush = new TextureBrush(bmp);
             else
                 this.bufferingBrush = new TextureBrush(Valberio.UI.Properties.Resources.buffering_bg01);
 
@@ -107,12 +111,13 @@ namespace Valberio.UI.Controls
         }
 
         /// <summary>
-        /// The back buffer must match the control size, so it is recreated on every resize.
+        /// The back buffer must match the control size, so it is recreated on every resize; a
+        /// collapsed control gets a one-pixel buffer.
         /// </summary>
         protected override void OnResize(EventArgs e)
         {
             Utilities.SafeDispose(ref this.bmpBackBuffer);
-            this.bmpBackBuffer = new Bitmap(this.Width, this.Height);
+            this.bmpBackBuffer = new Bitmap(Math.Max(1, this.Width), Math.Max(1, this.Height));
 
             base.OnResize(e);
         }

@@ -47,27 +47,32 @@ namespace Valberio.UI.Controls
                 {
                     // The square is inset 4 px on each side, e.g. a 60 px tall row gives a 52 px
                     // box starting 56 px from the right edge.
-                    g.DrawRectangle(new Pen(Color.Gray, 4),
-                        new Rectangle(clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
-                        clipRegion.Height - 8, clipRegion.Height - 8));
+                    using (Pen p = new Pen(Color.Gray, 4))
+                        g.DrawRectangle(p,
+                            new Rectangle(clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
+                            clipRegion.Height - 8, clipRegion.Height - 8));
                 }
 
                 if (si.IsActive)
                 {
-                    g.DrawEllipse(new Pen(Color.Gray, 4),
-                        new Rectangle(clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
-                        clipRegion.Height - 8, clipRegion.Height - 8));
+                    using (Pen p = new Pen(Color.Gray, 4))
+                        g.DrawEllipse(p,
+                            new Rectangle(clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
+                            clipRegion.Height - 8, clipRegion.Height - 8));
                 }
 
                 if (si.PlaylistItem)
                 {
-                    g.DrawLine(new Pen(Color.Gray, 4),
-                        clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
-                        clipRegion.Left + clipRegion.Width - 4, clipRegion.Top + clipRegion.Height - 4);
+                    using (Pen p = new Pen(Color.Gray, 4))
+                    {
+                        g.DrawLine(p,
+                            clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + 4,
+                            clipRegion.Left + clipRegion.Width - 4, clipRegion.Top + clipRegion.Height - 4);
 
-                    g.DrawLine(new Pen(Color.Gray, 4),
-                        clipRegion.Left + clipRegion.Width - 4, clipRegion.Top + 4,
-                        clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + clipRegion.Height - 4);
+                        g.DrawLine(p,
+                            clipRegion.Left + clipRegion.Width - 4, clipRegion.Top + 4,
+                            clipRegion.Left + clipRegion.Width - clipRegion.Height + 4, clipRegion.Top + clipRegion.Height - 4);
+                    }
 
 
                 }
