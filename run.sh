@@ -9,5 +9,5 @@ mono stubs/FenredorService/bin/Debug/net48/FenredorService.exe &
 service=$!
 trap 'kill $service' EXIT
 xenvironment="$PWD/Xresources"
-cd 001_Valberio/bin/Debug/net48
+cd Valberio/bin/Debug/net48
 XENVIRONMENT="$xenvironment" mono Valberio.exe
