@@ -6,24 +6,6 @@ using System.Drawing.Imaging;
 
 namespace Valberio.UI.Controls
 {
-	public class ItemClickedEventArgs : EventArgs
-	{
-		Object m_obj;
-
-		public ItemClickedEventArgs(Object obj)
-		{
-			this.m_obj = obj;
-		}
-	
-		public Object Item
-		{
-			get
-			{
-				return m_obj;
-			}
-		}
-	}
-
 	public class AnimatedPictureBox : UserControl
 	{		
 		System.ComponentModel.IContainer components;

@@ -601,6 +601,23 @@ namespace Valberio.UI.Controls
 
 		#endregion
 	}
+	public class ItemClickedEventArgs : EventArgs
+	{
+		Object m_obj;
+
+		public ItemClickedEventArgs(Object obj)
+		{
+			this.m_obj = obj;
+		}
+	
+		public Object Item
+		{
+			get
+			{
+				return m_obj;
+			}
+		}
+	}
 	public class RemovedPlaylistItemEventArgs : EventArgs
 	{
 		private int id;
