@@ -78,15 +78,15 @@ namespace Fenredor.Player
             // Stops and frees the current channel before this source replaces it.
             ReleaseStream();
 
-            FileInfo getFileLength = new FileInfo(path);
+            FileInfo fileInfo = new FileInfo(path);
 
             inStream = null;
-            inStreamLength = getFileLength.Length;
+            inStreamLength = fileInfo.Length;
             // A local file is already fully available, so the buffered position equals the length
             // and buffer progress reads 1.
-            inStreamPosition = getFileLength.Length;
+            inStreamPosition = fileInfo.Length;
 
-            bassStream = Bass.BASS_StreamCreateFile(path, 0, getFileLength.Length, 0);
+            bassStream = Bass.BASS_StreamCreateFile(path, 0, fileInfo.Length, 0);
         }
 
         // Internet Sources ----------------------
@@ -236,8 +236,8 @@ namespace Fenredor.Player
         {
             // Float division, so a zero length yields NaN or infinity instead of throwing on the
             // timer thread.
-            float bufferProgress = (float)(inStreamPosition) / (float)(inStreamLength);
-            float playProgress = (float)(GetChannelPosition()) / (float)(GetChannelLength());
+            float bufferProgress = (float)(inStreamPosition) / inStreamLength;
+            float playProgress = (float)(GetChannelPosition()) / GetChannelLength();
             // Time getters return -1 when there is no stream; Math.Max clamps that to 0 for
             // display.
             float estimatedPosition = (float)Math.Max(0, GetEstimatedPositionSeconds());

@@ -208,10 +208,10 @@ namespace Valberio
                 return;
             }
 
-            GetStreamFromKeyRequest streamKeyReq = new GetStreamFromKeyRequest(client);
-            streamKeyReq.streamKey = streamKeyResp.Content.result.streamKey;
-            streamKeyReq.streamServer = streamKeyResp.Content.result.streamServer;
-            var streamResp = streamKeyReq.GetWebResponse();
+            GetStreamFromKeyRequest streamReq = new GetStreamFromKeyRequest(client);
+            streamReq.streamKey = streamKeyResp.Content.result.streamKey;
+            streamReq.streamServer = streamKeyResp.Content.result.streamServer;
+            var streamResp = streamReq.GetWebResponse();
 
             if (streamResp == null)
             {
