@@ -26,8 +26,7 @@ namespace Valberio.Common
             // Default is built before GrooveFix, so both files are read, and any message boxes
             // shown, on first access to either static property.
             string fileName = Path.Combine(Utilities.GetAppPath(), "Settings.xml");	// Create full path
-            bool isLoad = File.Exists(fileName);	// Check if path exist
-            defaultSettings = new AppSettings(fileName, isLoad);
+            defaultSettings = new AppSettings(fileName, File.Exists(fileName));
             grooveFix = new GrooveSettings();
         }
 
@@ -125,8 +124,7 @@ namespace Valberio.Common
         public GrooveSettings()
         {
             string fileName = Path.Combine(Utilities.GetAppPath(), "GrooveFix.xml");
-            bool isLoad = File.Exists(fileName);	// Check if path exist
-            if (!isLoad)
+            if (!File.Exists(fileName))
             {
                 MessageBox.Show("Missing GrooveFix.xml! Please reinstall! \n\r" + fileName);
                 return;

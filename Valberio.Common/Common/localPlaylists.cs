@@ -21,9 +21,9 @@ namespace Valberio.Common
             {
                 serializer.Serialize(sw, playlist);
             }
-            using (StreamWriter sr1 = new StreamWriter(Path.Combine(Utilities.GetAppPath(), filename)))
+            using (StreamWriter writer = new StreamWriter(Path.Combine(Utilities.GetAppPath(), filename)))
             {
-                sr1.Write(sb.ToString());
+                writer.Write(sb.ToString());
             }
         }
 
@@ -37,10 +37,9 @@ namespace Valberio.Common
             {
                 try
                 {
-                    ObservableCollection<SongInfo> playlists = new ObservableCollection<SongInfo>();
+                    ObservableCollection<SongInfo> playlists;
                     StreamReader reader = new StreamReader(Path.Combine(Utilities.GetAppPath(), filename));
                     JsonSerializer serializer = new JsonSerializer();
-                    StringBuilder sb = new StringBuilder();
                     using (StringReader sr = new StringReader(reader.ReadToEnd()))
                     {
                         reader.Close();
