@@ -14,16 +14,13 @@ namespace Valberio.UI
 			Bitmap bmpScaled;
 			using (Graphics g = ctrl.CreateGraphics())
 			{
-				using (Graphics gBitmap = Graphics.FromImage(original))
-				{
-					// Float division keeps the ratio fractional; for example, 96 dpi halves a
-					// 64-pixel width to 32.
-					int newWidth = (int)(original.Width * (g.DpiX / 192));
+				// Float division keeps the ratio fractional; for example, 96 dpi halves a
+				// 64-pixel width to 32.
+				int newWidth = (int)(original.Width * (g.DpiX / 192));
 
-					int newHeight = (int)(original.Height * (g.DpiY / 192));
+				int newHeight = (int)(original.Height * (g.DpiY / 192));
 
-					bmpScaled = ScaleForSize(original, newWidth, newHeight);
-				}
+				bmpScaled = ScaleForSize(original, newWidth, newHeight);
 			}
 
 			return bmpScaled;

@@ -40,7 +40,6 @@ namespace Valberio.UI.Controls
 			frameHeight = 0;
 			transparentColour = Color.Magenta;
 			animationTimer = null;
-			frameHeight = 0;
 		}
 
 		/// <summary>
