@@ -282,7 +282,6 @@ namespace Valberio.UI.Controls
 						s = "Tip:\r\nSwipe your finger\r\nleft and right!\r\n\r\nwww.player.example";
 						b.Color = Color.Black;
 						textSize = g.MeasureString(s, fnt);
-						textSize = g.MeasureString(s, fnt);
 					}
 					else
 					{
@@ -322,8 +321,8 @@ namespace Valberio.UI.Controls
 			int h = Height - 2;
 			// p is the fraction scrolled and s is the visible fraction. With totalListHeight 1000,
 			// Height 202 and scrollPosition -500, h is 200, y is 101 and sh is 40.
-			float p = totalListHeight == 0 ? 0 : Math.Min(1.0f, (float)(-scrollPosition) / (float)totalListHeight);
-			float s = totalListHeight == 0 ? 1 : Math.Min(1.0f, (float)h / (float)totalListHeight);
+			float p = totalListHeight == 0 ? 0 : Math.Min(1.0f, (float)(-scrollPosition) / totalListHeight);
+			float s = totalListHeight == 0 ? 1 : Math.Min(1.0f, (float)h / totalListHeight);
 
 			int y = 1 + (int)(Math.Round(h * p));
 			int sh = (int)Math.Round(h * s);
@@ -603,18 +602,18 @@ namespace Valberio.UI.Controls
 	}
 	public class ItemClickedEventArgs : EventArgs
 	{
-		Object m_obj;
+		Object item;
 
-		public ItemClickedEventArgs(Object obj)
+		public ItemClickedEventArgs(Object item)
 		{
-			this.m_obj = obj;
+			this.item = item;
 		}
 	
 		public Object Item
 		{
 			get
 			{
-				return m_obj;
+				return item;
 			}
 		}
 	}
