@@ -153,7 +153,7 @@ namespace Valberio.UI.Controls
             else if (x2 >= width)
                 newSeekPosition = 1;
             else
-                newSeekPosition = (float)x2 / (float)width;
+                newSeekPosition = (float)x2 / width;
 
             this.seekPosition = newSeekPosition;
             this.Invalidate();
@@ -194,7 +194,7 @@ namespace Valberio.UI.Controls
 
             // empty progress bar
             this.playbackBrush.Transform = new Matrix(1, 0, 0, 1, 0, playbackY);
-            Rectangle emptyRect = new Rectangle(11, playbackY, this.Width - 22, 24);
+            Rectangle emptyRect = new Rectangle(drawLeft, playbackY, drawWidth, 24);
             g.FillRectangle(this.playbackBrush, emptyRect);
             
             // buffering
@@ -203,21 +203,20 @@ namespace Valberio.UI.Controls
                 // Shifting the origin by the frame number scrolls the buffering texture to animate
                 // it.
                 this.bufferingBrush.Transform = new Matrix(1, 0, 0, 1, this.bufferingAnimationFrame, drawTop);
-                Rectangle bufferingRect = new Rectangle(drawLeft, drawTop, this.Width - 22, drawHeight);
+                Rectangle bufferingRect = new Rectangle(drawLeft, drawTop, drawWidth, drawHeight);
                 g.FillRectangle(this.bufferingBrush, bufferingRect);
             }
 
             // buffer progress bar
-            int bufferRectWidth = this.Width - 22;
             this.bufferBrush.Transform = new Matrix(1, 0, 0, 1, 0, drawTop);
-            Rectangle bufferRect = new Rectangle(drawLeft, drawTop, (int)(this.bufferProgress * bufferRectWidth), drawHeight);
+            Rectangle bufferRect = new Rectangle(drawLeft, drawTop, (int)(this.bufferProgress * drawWidth), drawHeight);
             g.FillRectangle(this.bufferBrush, bufferRect);
 
             // play progress bar
             float progress = this.seekPosition.HasValue ? this.seekPosition.Value : this.playbackProgress;
 
             this.playPosBrush.Transform = new Matrix(1, 0, 0, 1, 0, drawTop);
-            Rectangle progressRect = new Rectangle(11, drawTop, (int)(progress * bufferRectWidth), drawHeight);
+            Rectangle progressRect = new Rectangle(drawLeft, drawTop, (int)(progress * drawWidth), drawHeight);
             g.FillRectangle(this.playPosBrush, progressRect);
         }
 
