@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
+using Valberio.Common;
 
 namespace Valberio.UI.Controls
 {
@@ -107,8 +108,7 @@ namespace Valberio.UI.Controls
 			this.numFrames = numFrames;
 			this.frameHeight = frameHeight;
 			// A strip set again replaces the running timer.
-			if (animationTimer != null)
-				animationTimer.Dispose();
+			Utilities.SafeDispose(ref animationTimer);
 			// Starts immediately and repeats every frameDuration milliseconds on a thread-pool
 			// thread.
 			animationTimer = new System.Threading.Timer(AsyncAnimate, null, 0, frameDuration);
