@@ -369,17 +369,13 @@ namespace Valberio.UI.Controls
 
 		private void UpdateScaledBackground()
 		{
+			Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
+
 			if (bmpBackground != null)
 			{
-				Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
-
 				// A collapsed control still gets a one-pixel bitmap.
 				int maxSize = Math.Max(1, Math.Min(this.Width, this.Height));
 				this.bmpScaledBackground = ScaledBitmap.ScaleForSize(bmpBackground, maxSize, maxSize);
-			}
-			else
-			{
-				Utilities.SafeDispose<Bitmap>(ref bmpScaledBackground);
 			}
 		}
 		private void UpdateBackBuffer()
