@@ -317,23 +317,16 @@ namespace Valberio.UI.Controls
             // Any playback update ends the pre-playback message, so the time display returns.
             this.prePlayStatus = null;
 
-            // The button shows what a tap does: Paused and Terminated show the play image; every
-            // other state shows the pause image.
-            if (playState == Player.PlayState.Paused || playState == Player.PlayState.Terminated)
-            {
-                this.pbPlayPause.Image = bmpPlayButton;
-            }
-            else
-            {
-                this.pbPlayPause.Image = bmpPauseButton;
-            }
+            // The button shows what a tap does: Paused and Terminated show the play image, Playing
+            // the pause image.
+            SetPlayStatus(playState == Player.PlayState.Playing);
 
             this.Invalidate();
         }
 
         /// <summary>
-        /// Sets the button image by the rule that SetPlaybackStatus follows: playing shows the pause
-        /// image, anything else the play image.
+        /// Sets the button image, for SetPlaybackStatus too: playing shows the pause image, anything
+        /// else the play image.
         /// </summary>
         public void SetPlayStatus(bool isPlaying)
         {
